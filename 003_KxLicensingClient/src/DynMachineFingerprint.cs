@@ -1,0 +1,10 @@
+namespace KxLicensing.Client
+{
+    class DynMachineFingerprint : IMachineFingerPrint
+    {
+        public string Value()
+        {
+            return MachineFingerPrint.Value();
+        }
+    }
+}

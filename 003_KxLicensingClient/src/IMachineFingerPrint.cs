@@ -1,0 +1,7 @@
+namespace KxLicensing.Client
+{
+    internal interface IMachineFingerPrint
+    {
+        string Value();
+    }
+}
