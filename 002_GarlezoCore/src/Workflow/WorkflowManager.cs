@@ -8,6 +8,7 @@ namespace Garlezo.Core.Workflow
     using Garlezo.Core.Exceptions;
     using Garlezo.Core.Utility;
     using Garlezo.Core.Configuration;
+    using Garlezo.Core.Resources;
 	using Garlezo.Core.Security;
 	using System.Configuration;
 
@@ -414,6 +415,10 @@ namespace Garlezo.Core.Workflow
         public void ResetWorkflow(Guid identifier)
         {
             Workflow wrkFlow = this.GetWorkflowByIdentifier(identifier);
+            if (wrkFlow != null)
+            {
+                wrkFlow.Reset();
+            }
         }
         #endregion
 
