@@ -78,7 +78,7 @@ namespace Garlezo.Core.Workflow
 
 		public bool TestMode { get; set; }
 
-		public DateTime LastAccessed { get; private set; } = DateTime.Now;
+		public DateTime LastAccessed { get; set; } = DateTime.Now;
 
 		public bool Terminated { get; set; }
 

@@ -283,9 +283,7 @@ namespace Garlezo.Core.Workflow
 
         #region public bool IsApplicable(WorkflowExternalValueSource exsrc)
         /// <summary>
-        /// A Both entry applies only when no entry exists for the current mode. The keys checked
-        /// here use the property name as stored, while keys are added in upper case, so a
-        /// mixed-case name never matches.
+        /// A Both entry applies only when no entry exists for the current mode.
         /// </summary>
         public bool IsApplicable(WorkflowExternalValueSource exsrc)
 		{
@@ -299,11 +297,11 @@ namespace Garlezo.Core.Workflow
 			{
 				if (this.ParentWorkflow.TestMode)
 				{
-					ret = ! this.Values.ContainsKey(exsrc.ExtenderPropertyName + ":TEST");
+					ret = ! this.Values.ContainsKey(exsrc.ExtenderPropertyName.ToUpper() + ":TEST");
 				}
 				else
 				{
-					ret = ! this.Values.ContainsKey(exsrc.ExtenderPropertyName + ":LIVE");
+					ret = ! this.Values.ContainsKey(exsrc.ExtenderPropertyName.ToUpper() + ":LIVE");
 				}
 			}
 

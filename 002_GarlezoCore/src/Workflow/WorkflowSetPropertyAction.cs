@@ -115,9 +115,6 @@ namespace Garlezo.Core.Workflow
 							}
 						}
 					}
-					// Success is reported even when the object ID is unknown, or when SetProperty
-					// returned false.
-					ret = true;
 				}
 			}
 			catch (Exception ex)

@@ -65,8 +65,7 @@ namespace Garlezo.Core.Workflow
 			System.Text.StringBuilder ret = new System.Text.StringBuilder();
 
 			ret.AppendLine(Indent + "<ReturnValue >");
-			// Always writes an external value source, whatever the loaded source was.
-			ret.AppendLine(Indent + Indent + "<ValueSource type=\"external\" />");
+			ret.AppendLine(Indent + Indent + _returnValue.AsXml);
 			ret.AppendLine(Indent + "</ReturnValue>");
 			return ret.ToString();
 		}
