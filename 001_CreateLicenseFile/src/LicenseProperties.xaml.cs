@@ -58,7 +58,7 @@ namespace CreateLicenseFile
         {
             if (license is KxBnBClientLicense)
             {
-                return string.Format("B&B: {0}, Bedbooker: {1}", (license as KxBnBClientLicense).IncludeBnB, (license as KxBnBClientLicense).IncludeBnB);
+                return string.Format("B&B: {0}, Bedbooker: {1}", (license as KxBnBClientLicense).IncludeBnB, (license as KxBnBClientLicense).IncludeBedBooker);
             }
             else if (license is KxRegistrationClientLicense)
             {

@@ -222,6 +222,10 @@ namespace KxLicensing.Client
         {
         }
 
+        // Read through its own getter, so that where the host is missing (Mono's System.Web has no
+        // HostingEnvironment.ApplicationHost) the failure comes inside the try blocks that skip it.
+        private static IApplicationHost ApplicationHost { get { return HostingEnvironment.ApplicationHost; } }
+
         private void GenerateEncryptedRequestString(String licenseCode, String url, String path, EventHandler debug)
         {
             debug.Invoke("Starting encrypted generation" , EventArgs.Empty);
@@ -240,8 +244,8 @@ namespace KxLicensing.Client
 
             try
             {
-                root.AppendChild(CreateChildNode(doc, "Host", HostingEnvironment.ApplicationHost.GetSiteName()));
-                debug.Invoke(HostingEnvironment.ApplicationHost.GetSiteID(), EventArgs.Empty);
+                root.AppendChild(CreateChildNode(doc, "Host", ApplicationHost.GetSiteName()));
+                debug.Invoke(ApplicationHost.GetSiteID(), EventArgs.Empty);
 
             }
             catch (Exception)
@@ -251,8 +255,8 @@ namespace KxLicensing.Client
             try
             {
 
-                root.AppendChild(CreateChildNode(doc, "VirtualPath", HostingEnvironment.ApplicationHost.GetVirtualPath()));
-                debug.Invoke(HostingEnvironment.ApplicationHost.GetVirtualPath(), EventArgs.Empty);
+                root.AppendChild(CreateChildNode(doc, "VirtualPath", ApplicationHost.GetVirtualPath()));
+                debug.Invoke(ApplicationHost.GetVirtualPath(), EventArgs.Empty);
 
             }
             catch (Exception)
