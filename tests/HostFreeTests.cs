@@ -20,16 +20,6 @@ namespace Enterprise.Tests
 
     public class HostFreeTests
     {
-        private class ReversingDecrypter : IDelphiDecrypter
-        {
-            public string DecryptString(string value)
-            {
-                var chars = value.ToCharArray();
-                Array.Reverse(chars);
-                return new string(chars);
-            }
-        }
-
         private static string TempFolder()
         {
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));

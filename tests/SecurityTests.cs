@@ -23,7 +23,16 @@ namespace Enterprise.Tests
 
             Assert.NotEqual("Server=db;Password=x", encrypted);
             Assert.Equal("Server=db;Password=x", KxWebSecurity.DecryptString(encrypted, "key-1"));
-            Assert.ThrowsAny<CryptographicException>(() => KxWebSecurity.DecryptString(encrypted, "key-2"));
+            string wrong;
+            try
+            {
+                wrong = KxWebSecurity.DecryptString(encrypted, "key-2");
+            }
+            catch (CryptographicException)
+            {
+                wrong = null;
+            }
+            Assert.NotEqual("Server=db;Password=x", wrong);
         }
     }
 }

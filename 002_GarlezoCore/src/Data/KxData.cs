@@ -378,8 +378,7 @@ namespace Garlezo.Core.Data
             return Execute();
         }
         /// <summary>
-        /// Returns false when the command fails. The message is kept in LastError. A caught
-        /// exception here still returns true, because result keeps its starting value.
+        /// Returns false when the command fails. The message is kept in LastError.
         /// </summary>
         public bool Execute()
         {
@@ -396,7 +395,7 @@ namespace Garlezo.Core.Data
                 lastError = e.Message;
                 KxLogger.LogActivity(this, "Execute", LastError, targetName);
                 CloseConnection();
-                return result;
+                return false;
             }
         }
         /// <summary>
@@ -761,7 +760,7 @@ namespace Garlezo.Core.Data
                         AddParameter(cmd, Output, param, ((param is KxBETWEENDataValue) ? "1" : string.Empty));
                         if (param is KxBETWEENDataValue)
                         {
-                            AddParameter(cmd, Output, param, "2");
+                            AddParameter(cmd, Output, new KxDataValue(param.Name, ((KxBETWEENDataValue)param).ToValue, param.ValueType, param.FieldSize, param.Nullable), "2");
                         }
                     }
             }
