@@ -32,8 +32,7 @@ namespace Enterprise.Tests
         /// </summary>
         private static string InDomain(string settings, CrossAppDomainDelegate action)
         {
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            var folder = HostFreeTests.TempFolder();
             var config = Path.Combine(folder, "test.config");
             File.WriteAllText(config, "<?xml version='1.0'?><configuration>" + settings + "</configuration>");
             File.WriteAllText(Path.Combine(folder, "Garlezo.Core.Connections.xml"),

@@ -20,7 +20,7 @@ namespace Enterprise.Tests
 
     public class HostFreeTests
     {
-        private static string TempFolder()
+        internal static string TempFolder()
         {
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);

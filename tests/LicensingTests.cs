@@ -14,13 +14,6 @@ namespace Enterprise.Tests
     {
         private const string Refused = "The licence code {0} is refused: this licensing server activates no licence.";
 
-        private static string TempFolder()
-        {
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         [Fact]
         public void ProductListHoldsTheEightConcreteLicenceTypes()
         {
@@ -34,20 +27,20 @@ namespace Enterprise.Tests
         [Fact]
         public void OnlineActivationIsRefusedByTheServerAndLeavesTheLicenceFile()
         {
-            var folder = TempFolder();
+            var folder = HostFreeTests.TempFolder();
 
             var response = new KxCRMClientLicense().ActivateLicense("CRM-0001", "Console", folder);
 
             Assert.False(response.Successful);
             Assert.Equal(string.Format(Refused, "CRM-0001"), response.Message);
             Assert.True(File.Exists(Path.Combine(folder, "kx.lic")));
-            Assert.False(new KxCRMClientLicense(TempFolder()).Activated);
+            Assert.False(new KxCRMClientLicense(HostFreeTests.TempFolder()).Activated);
         }
 
         [Fact]
         public void ActivationIntoAMissingFolderCannotCreateTheLicenceFile()
         {
-            var response = new KxBnBClientLicense().ActivateLicense("BNB-1", "Console", Path.Combine(TempFolder(), "missing"));
+            var response = new KxBnBClientLicense().ActivateLicense("BNB-1", "Console", Path.Combine(HostFreeTests.TempFolder(), "missing"));
 
             Assert.False(response.Successful);
             Assert.StartsWith("Unable to create license file: ", response.Message);
@@ -57,7 +50,7 @@ namespace Enterprise.Tests
         public void ManualActivationWithTheServersResponseCodeIsRefused()
         {
             var license = new KxRegistrationClientLicense();
-            var folder = TempFolder();
+            var folder = HostFreeTests.TempFolder();
             var requestCode = license.GetManualRequestData("REG-7", "Console", folder);
 
             var responseCode = Encoding.ASCII.GetString(new WebClient().UploadValues("http://127.0.0.1:18091/Advanced/", "POST",
@@ -72,7 +65,7 @@ namespace Enterprise.Tests
         [Fact]
         public void ALicenceFileForAnotherMachineIsRefused()
         {
-            var folder = TempFolder();
+            var folder = HostFreeTests.TempFolder();
             var xml = "<KxLicenseResponse><Activated>False</Activated><MachineKey>0000-0000-0000-0000-0000-0000-0000-0000</MachineKey></KxLicenseResponse>";
             File.WriteAllText(Path.Combine(folder, "kx.lic"), Convert.ToBase64String(Encoding.ASCII.GetBytes(xml.EncryptString(""))));
 

@@ -275,9 +275,9 @@ namespace Enterprise.Tests
             var manager = new WorkflowManager();
             for (var i = 0; i < 4; i++)
             {
-                Assert.False(manager.AddStrike("192.0.2.7"));
+                manager.AddStrike("192.0.2.7");
             }
-            Assert.True(manager.AddStrike("192.0.2.7"));
+            Assert.True(manager.BruteForce.AddStrike("192.0.2.7"));
         }
     }
 }

@@ -130,7 +130,6 @@ public sealed class Session
     {
         var database = Encoding.Unicode.GetString(message, BitConverter.ToUInt16(message, 68), BitConverter.ToUInt16(message, 70) * 2);
         if (database.Length == 0) database = "master";
-        if (database.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new ArgumentException("Bad database name " + database);
 
         _db = new SqliteConnection($"Data Source={Path.Combine(_folder, database + ".db")}");
         _db.Open();

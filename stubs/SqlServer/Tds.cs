@@ -102,7 +102,8 @@ public sealed class TdsReader
 
     /// <summary>
     /// A parameter value from its TYPE_INFO, as SQLite stores it: integers and bits as long,
-    /// dates as sortable text, guids as text, binary as bytes; null as DBNull.
+    /// dates as sortable text, guids as text, binary as bytes; null as DBNull. Only the types
+    /// that SqlClient sends for this project's parameters.
     /// </summary>
     public object Value()
     {
@@ -129,23 +130,12 @@ public sealed class TdsReader
                 var length = Byte();
                 return length == 0 ? DBNull.Value : length == 4 ? (double)_reader.ReadSingle() : _reader.ReadDouble();
             }
-            case 0x6E: // MONEYN
-            {
-                Byte();
-                var length = Byte();
-                if (length == 0) return DBNull.Value;
-                long raw = length == 4 ? _reader.ReadInt32() : ((long)_reader.ReadInt32() << 32) | _reader.ReadUInt32();
-                return (double)(raw / 10000m);
-            }
             case 0x6F: // DATETIMN
             {
                 Byte();
                 var length = Byte();
                 if (length == 0) return DBNull.Value;
-                DateTime value = length == 4
-                    ? new DateTime(1900, 1, 1).AddDays(_reader.ReadUInt16()).AddMinutes(_reader.ReadUInt16())
-                    : new DateTime(1900, 1, 1).AddDays(_reader.ReadInt32()).AddMilliseconds(Math.Round(_reader.ReadUInt32() * 10 / 3.0));
-                return Session.FormatDate(value);
+                return Session.FormatDate(new DateTime(1900, 1, 1).AddDays(_reader.ReadInt32()).AddMilliseconds(Math.Round(_reader.ReadUInt32() * 10 / 3.0)));
             }
             case 0x24: // GUID
             {
@@ -167,32 +157,22 @@ public sealed class TdsReader
                 return (double)(positive ? value : -value);
             }
             case 0xE7: // NVARCHAR
-            case 0xEF: // NCHAR
-            case 0xA7: // BIGVARCHAR
-            case 0xAF: // BIGCHAR
             {
                 var max = UShort();
                 _reader.ReadBytes(5);
                 var bytes = max == 0xFFFF ? Plp() : Short();
-                if (bytes == null) return DBNull.Value;
-                return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes);
+                return bytes == null ? DBNull.Value : Encoding.Unicode.GetString(bytes);
             }
             case 0xA5: // BIGVARBINARY
-            case 0xAD: // BIGBINARY
             {
                 var max = UShort();
                 return (max == 0xFFFF ? Plp() : Short()) ?? (object)DBNull.Value;
             }
             case 0x22: // IMAGE
-            case 0x23: // TEXT
-            case 0x63: // NTEXT
             {
                 _reader.ReadInt32();
-                if (type != 0x22) _reader.ReadBytes(5);
                 var length = _reader.ReadInt32();
-                if (length == -1) return DBNull.Value;
-                var bytes = _reader.ReadBytes(length);
-                return type == 0x22 ? bytes : type == 0x63 ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes);
+                return length == -1 ? DBNull.Value : _reader.ReadBytes(length);
             }
             default:
                 throw new NotSupportedException($"Parameter type 0x{type:X2} is not supported by the stand-in");
