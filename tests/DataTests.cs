@@ -85,8 +85,6 @@ namespace Enterprise.Tests
             Assert.True(delete.Execute(), delete.LastError);
 
             var count = new KxData("guest", "Guest", TargetType.Table, ActionType.ScalarCount);
-            count.AddKeyField("Deleted", DBNull.Value, KxValueType.String);
-            count.KeyFields.Clear();
             count.AddBETWEENKeyField("Arrival", new DateTime(2026, 3, 1), new DateTime(2026, 4, 30), KxValueType.DateTime);
             Assert.Equal(2, count.ExecuteScalarCount());
         }
@@ -128,9 +126,9 @@ namespace Enterprise.Tests
         {
             new KxData().ExecuteAuditLog(new AuditedGuest { AuditDetails = "checked in" });
             new KxData().ExecuteAuditLog(new AuditedGuest());
-#pragma warning disable 618
+#pragma warning disable 612
             new KxData().BreadcrumbTrail("http://from/", "127.0.0.9", "ann", "http://to/");
-#pragma warning restore 618
+#pragma warning restore 612
 
             var audit = new KxData("audit", "KxWebAudit", TargetType.Table, ActionType.Select);
             audit.AddKeyField("ClassName", "AuditedGuest", KxValueType.String);
