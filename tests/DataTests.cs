@@ -122,6 +122,19 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void StoredProceduresTakeKeyFieldsAndParameters()
+        {
+            var create = new KxData("guest", "Guest", TargetType.StoredProc, ActionType.Insert);
+            create.AutoKeyField = new KxDataValue("GuestId", 0, KxValueType.Int);
+            create.AddParameter("Name", "Proc Ann", KxValueType.String);
+            Assert.True(create.Execute(), create.LastError);
+
+            var select = new KxData("guest", "Guest", TargetType.StoredProc, ActionType.Select);
+            select.AddKeyField("GuestId", create.Identifier, KxValueType.Int);
+            Assert.Equal("Proc Ann", Select(select)[0]["name"].InnerText);
+        }
+
+        [Fact]
         public void AuditLogAndBreadcrumbTrailWriteTheirRows()
         {
             new KxData().ExecuteAuditLog(new AuditedGuest { AuditDetails = "checked in" });

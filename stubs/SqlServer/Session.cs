@@ -204,8 +204,9 @@ public sealed class Session
         while (!reader.AtEnd)
         {
             var parameterName = reader.Ucs2(reader.Byte()).TrimStart('@');
-            reader.Byte();
-            parameters.Add(new(parameterName, reader.Value()));
+            var byDefault = (reader.Byte() & 0x02) != 0; // fDefaultValue: SqlClient's null Value asks for the declared default
+            var value = reader.Value();
+            if (!byDefault) parameters.Add(new(parameterName, value));
         }
 
         try
@@ -233,7 +234,8 @@ public sealed class Session
 
     /// <summary>
     /// Runs a kept procedure: its declared parameters are bound from the call, or from their
-    /// defaults, or NULL; its statements run in turn, and RETURN gives the status.
+    /// defaults, and one with neither fails the call; its statements run in turn, and RETURN
+    /// gives the status.
     /// </summary>
     private int Procedure(string name, Dictionary<string, object> given, TdsWriter w)
     {
@@ -249,7 +251,9 @@ public sealed class Session
         foreach (Match declaration in Regex.Matches(declarations, @"@(\w+)\s+\w+(?:\s*\([^)]*\))?(?:\s*=\s*('(?:[^']|'')*'|[^,\s]+))?"))
         {
             var parameter = declaration.Groups[1].Value;
-            values[parameter] = given.TryGetValue(parameter, out var value) ? value : Literal(declaration.Groups[2].Value);
+            values[parameter] = given.TryGetValue(parameter, out var value) ? value
+                : declaration.Groups[2].Success ? Literal(declaration.Groups[2].Value)
+                : throw new InvalidOperationException($"Procedure or function '{name}' expects parameter '@{parameter}', which was not supplied.");
         }
 
         foreach (var statement in SplitStatements(body))
@@ -267,7 +271,7 @@ public sealed class Session
 
     private static object Literal(string text)
     {
-        if (text.Length == 0 || text.Equals("NULL", StringComparison.OrdinalIgnoreCase)) return DBNull.Value;
+        if (text.Equals("NULL", StringComparison.OrdinalIgnoreCase)) return DBNull.Value;
         if (text.StartsWith('\'')) return text[1..^1].Replace("''", "'");
         return long.TryParse(text, out var whole) ? whole : double.Parse(text, CultureInfo.InvariantCulture);
     }

@@ -751,17 +751,13 @@ namespace Garlezo.Core.Data
         {
             foreach (KxDataValue param in list)
             {
-                    // For stored procedures, a parameter is sent only when "@"+name appears in the
-                    // command text. For other targets every parameter is added.
-                    if ((Target != TargetType.StoredProc) || (((Target == TargetType.StoredProc) && (cmd.CommandText.Contains("@" + param.Name))) || ((Target == TargetType.StoredProc) && (cmd.CommandText.Contains("@" + param.Name)))))
+                    // Every parameter is added, for stored procedures as for other targets.
+                    // BETWEEN values get the suffixes "1" and "2" to match the placeholders
+                    // MakeSql writes. For example, "Date" becomes @Date1 and @Date2.
+                    AddParameter(cmd, Output, param, ((param is KxBETWEENDataValue) ? "1" : string.Empty));
+                    if (param is KxBETWEENDataValue)
                     {
-                        // BETWEEN values get the suffixes "1" and "2" to match the placeholders
-                        // MakeSql writes. For example, "Date" becomes @Date1 and @Date2.
-                        AddParameter(cmd, Output, param, ((param is KxBETWEENDataValue) ? "1" : string.Empty));
-                        if (param is KxBETWEENDataValue)
-                        {
-                            AddParameter(cmd, Output, new KxDataValue(param.Name, ((KxBETWEENDataValue)param).ToValue, param.ValueType, param.FieldSize, param.Nullable), "2");
-                        }
+                        AddParameter(cmd, Output, new KxDataValue(param.Name, ((KxBETWEENDataValue)param).ToValue, param.ValueType, param.FieldSize, param.Nullable), "2");
                     }
             }
         }
