@@ -202,6 +202,34 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void LogOutOldUserSurvivesTheSweepItTriggers()
+        {
+            var manager = new Manager();
+            var user = Guid.NewGuid();
+            var old = manager.GetWorkflowByIdentifier(manager.StartWorkflow("Booking", null, null));
+            var idle = manager.GetWorkflowByIdentifier(manager.StartWorkflow("Booking", null, null));
+            old.KeyObjectIdentifier = user;
+            old.LoggededInState = true;
+            idle.LastAccessed = DateTime.Now.AddMinutes(-manager.CleardownPeriod - 1);
+            manager.PassCleardownPeriod();
+
+            Assert.True(manager.LogOutOldUser(user, Guid.NewGuid()));
+            Assert.True(old.Terminated);
+            Assert.True(idle.Expired);
+        }
+
+        [Fact]
+        public void AStepThatThrowsStopsTheRunAndIsTriedAgain()
+        {
+            var manager = new Manager();
+            manager.AddWorkflow("<KxWorkflow id='Throws'><ReturnValue><ValueSource type='object' objectid='ghost' /></ReturnValue></KxWorkflow>");
+            var id = manager.StartWorkflow("Throws", null, null);
+
+            Assert.False(manager.ExecuteWorkFlow(id));
+            Assert.False(manager.ExecuteWorkFlow(id));
+        }
+
+        [Fact]
         public void ResetWorkflowRewindsTheInstanceAndResetsItsObjects()
         {
             var manager = new Manager();

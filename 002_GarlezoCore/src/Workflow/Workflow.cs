@@ -3,6 +3,7 @@ using System;
 using System.Xml;
 using System.Text;
 using System.Collections.Generic;
+using Garlezo.Core.Exceptions;
 #endregion
 
 namespace Garlezo.Core.Workflow
@@ -114,9 +115,10 @@ namespace Garlezo.Core.Workflow
 
 		#region public bool Execute()
 		/// <summary>
-		/// Runs the steps from where the instance stands. A step that returns false stops the run
-		/// and false is returned: an external step pauses, and the next Execute goes on after it;
-		/// any other step is tried again. Completing the last step raises OnComplete.
+		/// Runs the steps from where the instance stands. A step that returns false, or throws
+		/// (logged), stops the run and false is returned: an external step pauses, and the next
+		/// Execute goes on after it; any other step is tried again. Completing the last step raises
+		/// OnComplete.
 		/// </summary>
 		public bool Execute()
 		{
@@ -127,7 +129,17 @@ namespace Garlezo.Core.Workflow
 			{
 				WorkflowAction action = _actions[_position];
 				_position++;
-				if (!action.Execute())
+				bool done;
+				try
+				{
+					done = action.Execute();
+				}
+				catch (Exception e)
+				{
+					KxLogger.LogActivity(this, "Execute", e.Message, action.ItemID);
+					done = false;
+				}
+				if (!done)
 				{
 					if (!(action is WorkflowExternalAction))
 					{
@@ -206,7 +218,7 @@ namespace Garlezo.Core.Workflow
 
 		#region public string ToXml()
 		/// <summary>
-		/// The definition as a KxWorkflow document, which loads again into the same steps.
+		/// The definition as a KxWorkflow document: its objects' and steps' own ToXml, in order.
 		/// </summary>
 		public string ToXml()
 		{

@@ -432,16 +432,13 @@ namespace Garlezo.Core.Workflow
 		{
 			bool ret = false;
 			
-			foreach (Workflow w in _workflows.Values)
+			foreach (Workflow w in new List<Workflow>(_workflows.Values))
 			{
 				if (  w != null &&
 					w.Identifier != WorkflowId && 
 					w.KeyObjectIdentifier == userGuid && 
 					w.LoggededInState)
 				{
-					// Termination can trigger the sweep, which removes entries from _workflows
-					// while this loop still enumerates it. A removal during the loop makes the
-					// enumeration throw.
 					ret = TerminateWorkflow(w.Identifier);
 				}
 			}
