@@ -15,7 +15,7 @@ namespace Enterprise.Tests
         private static KxLDAPAuthentication Configure(int server1Port, int server2Port)
         {
             Database.EnsureSchema();
-            return new KxLDAPAuthentication
+            new KxLDAPAuthentication
             {
                 Server1 = "127.0.0.1",
                 Server1Port = server1Port,
@@ -27,8 +27,10 @@ namespace Enterprise.Tests
                 ServerDomain = "ou=people,dc=example,dc=org",
                 UserNameField = "uid",
                 ObjectClass = "inetOrgPerson",
-                IdPropertyName = new List<string> { "employeeNumber" }
+                IdPropertyName = new List<string> { "employeeNumber" },
+                UseSearchPath = false
             };
+            return new KxLDAPAuthentication();
         }
 
         [Fact]
@@ -67,6 +69,16 @@ namespace Enterprise.Tests
             Assert.Contains("Attempting Subtree Search for: bob", ldap.Log.ToString());
             Assert.Null(ldap.FindEntry("*"));
             Assert.Null(ldap.FindEntry("ann)(uid=*"));
+        }
+
+        [Fact]
+        public void SearchPathIsTheEntrysDistinguishedNameFromItsFirstOU()
+        {
+            var ldap = Configure(Slapd, Closed);
+            ldap.UseSearchPath = true;
+
+            ldap.FindEntry("lourdes");
+            Assert.Contains("Revised Path = ou=people,dc=example,dc=org", ldap.Log.ToString());
         }
 
         [Fact]

@@ -134,7 +134,7 @@ namespace Garlezo.Core.Security {
           path += string.Format(":{0}", serverport);
         }
         
-        if (serverDomain != string.Empty) {
+        if (ServerDomain != string.Empty) {
           path += string.Format("/{0}", serverDomain);
         }
        
@@ -328,7 +328,7 @@ namespace Garlezo.Core.Security {
     protected string GetExtension(string path) {
       string retVal = "";
       Log.AppendLine(string.Format("Original Path = {0}", path));
-      int pos = path.ToUpper().IndexOf("OU");
+      int pos = path.ToUpper().IndexOf("OU=");
       if (pos > -1){
         retVal = path.Remove(0, pos);
       }
