@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Web;
 using Garlezo.Core.Configuration;
@@ -119,6 +120,17 @@ namespace Enterprise.Tests
             var result = KxLocalisationManager.GetSubstitution("Welcome") + "|" + KxLocalisationManager.GetSubstitution("Not.Translated") + "|" +
                 Database.Count("websubstitution", "keyvalue = 'Not.Translated'");
 
+            var failures = 0;
+            var together = new Barrier(4);
+            var requests = Enumerable.Range(0, 4).Select(i => new Thread(() =>
+            {
+                together.SignalAndWait();
+                try { KxLocalisationManager.GetSubstitution("Asked.Together"); } catch { Interlocked.Increment(ref failures); }
+            })).ToList();
+            requests.ForEach(t => t.Start());
+            requests.ForEach(t => t.Join());
+            result += "|" + failures;
+
             KxDbConfiguration.SetConfiguration("LocaliseFromQueryParamLANG", "True");
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/?lang=fr-FR", "lang=fr-FR"), new HttpResponse(TextWriter.Null));
             AppDomain.CurrentDomain.SetData("result", result + "|" + KxLocalisationManager.GetSubstitution("Welcome"));
@@ -131,7 +143,7 @@ namespace Enterprise.Tests
             Database.EnsureSchema();
             Database.Run("INSERT INTO websubstitution (keyvalue, [en-gb], [fr-fr]) VALUES ('Welcome', 'Welcome (GB)', 'Bienvenue')");
 
-            Assert.Equal("Welcome (GB)|Not.Translated|1|Bienvenue",
+            Assert.Equal("Welcome (GB)|Not.Translated|1|0|Bienvenue",
                 InDomain("<connectionStrings><add name='Garlezo' connectionString='Data Source=127.0.0.1,18433;Initial Catalog=Garlezo;User ID=kx;Password=kx;Encrypt=false' /></connectionStrings>", Substitutions));
         }
     }

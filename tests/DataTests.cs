@@ -71,6 +71,7 @@ namespace Enterprise.Tests
             Assert.Equal("6f9619ff-8b86-d011-b42d-00c04fc964ff", ann["guestkey"].InnerText);
             Assert.Equal(KxBase64.Base64Encode(new byte[] { 1, 2, 3 }), ann["photo"].InnerText);
             Assert.Equal("quiet room", KxBase64.Base64Decode(ann["notes"].InnerText));
+            Assert.Equal(2, Select(select).Count);
 
             var update = new KxData("guest", "Guest", TargetType.Table, ActionType.Update);
             update.AutoKeyField = new KxDataValue("GuestId", first, KxValueType.Int);
@@ -169,6 +170,10 @@ namespace Enterprise.Tests
             var stat = new KxData("guest", "SELECT Name FROM Guest WHERE Name = @Name", TargetType.Static, ActionType.Scalar);
             stat.AddParameter("Name", "Dynamic Dee", KxValueType.String);
             Assert.Equal("Dynamic Dee", stat.ExecuteScalar());
+
+            var count = new KxData("guest", "SELECT COUNT(1) FROM Guest WHERE Name = @Name", TargetType.Static, ActionType.ScalarCount);
+            count.AddParameter("Name", "Dynamic Dee", KxValueType.String);
+            Assert.Equal(1, count.ExecuteScalarCount());
         }
 
         [Fact]
@@ -184,6 +189,9 @@ namespace Enterprise.Tests
                     insert.AddParameter("Name", name + keep, KxValueType.String);
                     Assert.True(insert.Execute(master), insert.LastError);
                 }
+                var scalar = new KxData("guest", "Guest", TargetType.StoredProc) { Connection = master.Connection, Transaction = master.Transaction };
+                scalar.AddKeyField("GuestId", 0, KxValueType.Int);
+                scalar.ExecuteScalar();
                 if (keep) master.Finalise(); else master.Cancel();
 
                 Assert.Equal(keep ? 2 : 0, Database.Count("Guest", "Name LIKE 'Tx %" + keep + "'"));
@@ -242,11 +250,15 @@ namespace Enterprise.Tests
         [Fact]
         public void WorkflowManagerLoadsWorkflowDefinitionsFromTheResourceTable()
         {
-            var resource = new KxData("resource", "KxResource", TargetType.Table, ActionType.Insert);
-            resource.AddParameter("Name", "DbRule", KxValueType.String);
-            resource.AddParameter("Type", "WORKFLOW", KxValueType.String);
-            resource.AddParameter("Data", "<KxWorkflow id='DbRule'><ReturnValue><ValueSource type='literal' value='from db' /></ReturnValue></KxWorkflow>", KxValueType.Text);
-            Assert.True(resource.Execute(), resource.LastError);
+            const string rule = "<KxWorkflow id='DbRule'><ReturnValue><ValueSource type='literal' value='from db' /></ReturnValue></KxWorkflow>";
+            foreach (var data in new[] { rule, "not a workflow", "nor this", rule })
+            {
+                var resource = new KxData("resource", "KxResource", TargetType.Table, ActionType.Insert);
+                resource.AddParameter("Name", "DbRule", KxValueType.String);
+                resource.AddParameter("Type", "WORKFLOW", KxValueType.String);
+                resource.AddParameter("Data", data, KxValueType.Text);
+                Assert.True(resource.Execute(), resource.LastError);
+            }
 
             KxDbConfiguration.SetConfiguration("LoadWorkflowfromDb", "True");
             try

@@ -91,6 +91,15 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void AnEmptyPasswordIsNeverAuthenticated()
+        {
+            var ldap = Configure(Slapd, Closed);
+
+            Assert.False(ldap.Authenticate("bob", ""));
+            Assert.False(ldap.AuthenticateExtended("bob", ""));
+        }
+
+        [Fact]
         public void StudentIdOfAnUnknownUserIsNotFound()
         {
             var ldap = Configure(Slapd, Closed);

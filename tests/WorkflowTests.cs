@@ -9,7 +9,17 @@ namespace Enterprise.Tests
 {
     public class WorkflowGuest
     {
+        public WorkflowGuest()
+        {
+        }
+
+        public WorkflowGuest(string name)
+        {
+            Name = name;
+        }
+
         public string Name { get; set; } = "";
+        public string Note { get; set; }
         public int Nights { get; set; }
         public string UIHint { get; set; } = "";
     }
@@ -123,6 +133,7 @@ namespace Enterprise.Tests
             Assert.Equal("", configured.Config);
             Assert.Equal("0", configured.GetValueSource("Nights", "TEST").Value);
             Assert.Null(configured.GetValueSource("UIHint", "TEST"));
+            Assert.Equal("", configured.GetValueSource("Note", "LIVE").Value);
 
             var title = booking.GetValueSource("Title", "TEST");
             var bothTitle = booking.GetValueSource("Title", "LIVE");
@@ -148,6 +159,7 @@ namespace Enterprise.Tests
             Assert.Equal("4", manager.ExecuteRule("NightsRule", null));
             Assert.Equal("4", manager.ExecuteRule("Outer", null));
             Assert.Null(manager.ExecuteRule("", null));
+            Assert.Null(manager.ExecuteRule("NoSuchRule", null));
         }
 
         [Fact]
@@ -157,9 +169,12 @@ namespace Enterprise.Tests
             var terminated = manager.StartWorkflow("Booking", null, null);
             var idle = manager.StartWorkflow("Booking", null, null);
             var active = manager.StartWorkflow("Booking", null, null);
+            var moved = Guid.NewGuid();
+            manager.ChangeWorkflowGuid(manager.StartWorkflow("Booking", null, null), moved);
             var workflow = manager.GetActiveWorkflowByIdentifier(terminated);
 
             Assert.True(manager.TerminateWorkflow(terminated));
+            Assert.True(manager.TerminateWorkflow(moved));
             Assert.False(manager.TerminateWorkflow(Guid.NewGuid()));
             Assert.Same(workflow, manager.GetActiveWorkflowByIdentifier(terminated));
 
@@ -170,6 +185,7 @@ namespace Enterprise.Tests
             Assert.True(workflow.Expired);
             Assert.Null(manager.GetWorkflowByIdentifier(terminated));
             Assert.Null(manager.GetWorkflowByIdentifier(idle));
+            Assert.Null(manager.GetWorkflowByIdentifier(moved));
             Assert.NotNull(manager.GetActiveWorkflowByIdentifier(active));
         }
 
@@ -265,6 +281,13 @@ namespace Enterprise.Tests
             Assert.True(reloaded.ExecuteWorkFlow(id));
             Assert.Equal("Ann", Guest(reloaded.GetWorkflowByIdentifier(id)).Name);
             Assert.Equal(4, Guest(reloaded.GetWorkflowByIdentifier(id)).Nights);
+
+            manager.AddWorkflow("<KxWorkflow id='Named'><WorkflowObject id='guest' assembly='Enterprise.Tests.dll' class='Enterprise.Tests.WorkflowGuest'>" +
+                "<ValueSource type='literal' value='Cy' /></WorkflowObject><ExternalAction id='page' objectid='guest' title='Cy &amp; &quot;Co&quot;' /></KxWorkflow>");
+            Assert.Equal("NAMED", reloaded.AddWorkflow(manager.GetWorkflow("Named", null).ToXml()));
+            var named = reloaded.GetWorkflow("Named", null);
+            Assert.Equal("Cy", Guest(named).Name);
+            Assert.Contains("Cy &amp; &quot;Co&quot;", named.ToXml());
         }
 
         [Fact]

@@ -81,14 +81,15 @@ namespace Garlezo.Core.Data
         private bool connectionCreated = false;//Flag to close
         private SqlConnection connection = null;//The ADO.NET connection object to use
         /// <summary>
-        /// The first read opens a new connection and marks it as owned. Setting a connection from
-        /// outside does not change the owned flag.
+        /// The first read, and a read after this instance closed its own connection, opens a new
+        /// connection and marks it as owned. Setting a connection from outside does not change the
+        /// owned flag.
         /// </summary>
         public SqlConnection Connection
         {
             get
             {
-                if (connection == null)
+                if (connection == null || (connectionCreated && connection.State == ConnectionState.Closed))
                 {
                     connection = new SqlConnection(KxDataAccess.ConnectionString);
                     connection.Open();
@@ -405,9 +406,10 @@ namespace Garlezo.Core.Data
         public object ExecuteScalar()
         {
             // Sets the action so GetProcedureName and MakeSql pick the scalar forms. Exceptions
-            // from CommandExecute are not caught here, and the connection is not closed.
+            // from CommandExecute are not caught here.
             action = ActionType.Scalar;
             CommandExecute();
+            CloseConnection();
             return ScalarResult ;
         }
         /// <summary>
@@ -417,6 +419,7 @@ namespace Garlezo.Core.Data
         {
             action = ActionType.ScalarCount;
             CommandExecute();
+            CloseConnection();
             try
             {
                 return Convert.ToInt32(ScalarResult);
@@ -493,9 +496,7 @@ namespace Garlezo.Core.Data
             {
                 if (action == ActionType.Scalar || action == ActionType.ScalarCount)
                 {
-                    // CloseConnection makes closing the reader also close the connection,
-                    // including one shared with a master or transaction.
-                    SqlDataReader sd = command.ExecuteReader(CommandBehavior.CloseConnection);
+                    SqlDataReader sd = command.ExecuteReader();
                     try
                     {
                         ScalarResult = ResultsToScalar(sd);
@@ -643,9 +644,7 @@ namespace Garlezo.Core.Data
 
             try
             {
-                // ScalarCount is not handled here, so it falls through to ExecuteNonQuery and
-                // leaves ScalarResult unchanged.
-                if (action == ActionType.Scalar)
+                if (action == ActionType.Scalar || action == ActionType.ScalarCount)
                 {
                      SqlDataReader sd = command.ExecuteReader();
                     try
@@ -697,7 +696,7 @@ namespace Garlezo.Core.Data
 
             try
             {
-                if (action == ActionType.Scalar)
+                if (action == ActionType.Scalar || action == ActionType.ScalarCount)
                 {
                     SqlDataReader sd = command.ExecuteReader();
                     try
@@ -962,7 +961,7 @@ namespace Garlezo.Core.Data
             // closes it later.
             if (connectionCreated && Transaction == null)
             {
-                Connection.Close();
+                connection.Close();
             }
         }
 

@@ -51,9 +51,9 @@ namespace Garlezo.Core.Data
 			}
 			else
 			{
-				// Indented with ten spaces to nest inside the caller's XML; a value containing
-				// "]]>" would close the CDATA section early.
-				return "          <" + tag + "><![CDATA[" + DBObjectToString(reader, idx) + "]]></" + tag + ">";
+				// Indented with ten spaces to nest inside the caller's XML; a "]]>" in the value is
+				// split across two CDATA sections, so it cannot close the section early.
+				return "          <" + tag + "><![CDATA[" + DBObjectToString(reader, idx).Replace("]]>", "]]]]><![CDATA[>") + "]]></" + tag + ">";
 			}
 		}
 

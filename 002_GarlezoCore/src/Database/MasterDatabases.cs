@@ -40,10 +40,14 @@ namespace Garlezo.Core.Database
 			var dataTable = new DataTable();
 
 			connection.Open();
-			adapter.Fill(dataTable);
-			// An exception from Open or Fill skips this Close, and neither the connection nor the
-			// command is disposed.
-			connection.Close();
+			try
+			{
+				adapter.Fill(dataTable);
+			}
+			finally
+			{
+				connection.Close();
+			}
 
 			foreach (DataRow row in dataTable.Rows)
 			{

@@ -8,6 +8,7 @@ namespace Garlezo.Core.Localisation {
     #region Properties
 
     private static SortedDictionary<string, KxLocalisation> substitutions = null;
+    private static readonly object substitutionsLock = new object();
     public static SortedDictionary<string, KxLocalisation> Substitutions {
       get { if (substitutions == null) { substitutions = new SortedDictionary<string, KxLocalisation>(); } return substitutions; }
     }
@@ -27,16 +28,19 @@ namespace Garlezo.Core.Localisation {
     public static string GetSubstitution(string Source) {
       string retVal = Source;
       if (UseSubstitutions){
-        if (Substitutions.ContainsKey(Source)) {
-        
-          if (Substitutions[Source] != null) {
+        // One request at a time, so two requests for the same new text don't both add it.
+        lock (substitutionsLock) {
+          if (Substitutions.ContainsKey(Source)) {
+          
+            if (Substitutions[Source] != null) {
+              retVal = Substitutions[Source].GetSubstitution();
+            }
+          
+          } else {
+            KxLocalisation substitution = new KxLocalisation(Source);
+            Substitutions.Add(Source, substitution);
             retVal = Substitutions[Source].GetSubstitution();
           }
-        
-        } else {
-          KxLocalisation substitution = new KxLocalisation(Source);
-          Substitutions.Add(Source, substitution);
-          retVal = Substitutions[Source].GetSubstitution();
         }
       }
       return retVal;

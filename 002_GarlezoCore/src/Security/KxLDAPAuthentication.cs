@@ -286,6 +286,11 @@ namespace Garlezo.Core.Security {
       
 
       Log.AppendLine(string.Format("Authenticating: {0}", userName));
+      // An empty password would make an unauthenticated bind, which many servers accept.
+      if (string.IsNullOrEmpty(password)) {
+        LastError = "Login failed: no password";
+        return retVal;
+      }
       
       DirectoryEntry server = GetDefaultServer();
 
@@ -426,6 +431,11 @@ namespace Garlezo.Core.Security {
 
     public bool AuthenticateExtended(string userName, string password) {
       bool retVal = true;
+      // An empty password would make an unauthenticated bind, which many servers accept.
+      if (string.IsNullOrEmpty(password)) {
+        LastError = "Login failed: no password";
+        return false;
+      }
       
       
       

@@ -71,7 +71,7 @@ namespace Garlezo.Core.Workflow
 
 		public string ItemID { get; private set; }
 
-		public Guid Identifier { get; private set; } = Guid.NewGuid();
+		public Guid Identifier { get; internal set; } = Guid.NewGuid();
 
 		public object ReturnValue { get; set; }
 

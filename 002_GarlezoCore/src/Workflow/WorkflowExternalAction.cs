@@ -2,6 +2,7 @@
 using System;
 using System.Xml;
 using System.Reflection;
+using System.Security;
 using System.Collections;
 using Garlezo.Core.Utility;
 using Garlezo.Core.Exceptions;
@@ -137,8 +138,8 @@ namespace Garlezo.Core.Workflow
 				ConvertValues();
 			}
 
-			// Throws if objectid does not name an object in the parent workflow.
-			object extender = ParentWorkflow.GetObjectByID(_objectId).InternalObject;
+			// No extender when objectid does not name an object in the parent workflow.
+			object extender = ParentWorkflow.GetObjectByID(_objectId)?.InternalObject;
 
 			if (extender != null)
 			{
@@ -164,9 +165,8 @@ namespace Garlezo.Core.Workflow
 							wxvs.Type = "string";
 							try
 							{
-								// A null property value makes ToString throw a
-								// NullReferenceException, which this catch does not handle.
-								wxvs.Value = pi.GetValue(extender, null).ToString();
+								// A null property value gives an empty value.
+								wxvs.Value = Convert.ToString(pi.GetValue(extender, null));
 							}
 							catch (TargetInvocationException)
 							{
@@ -223,7 +223,7 @@ namespace Garlezo.Core.Workflow
 		{
 			System.Text.StringBuilder ret = new System.Text.StringBuilder();
 
-            ret.AppendLine(Indent + "<ExternalAction objectid=\"" + _objectId + "\" actionid=\"" + _actionID + "\" rule=\"" + _rule + "\" title=\"" + _title + "\" progress=\"" + this.Progress.ToString() + "\" log=\"" + this.Log.ToString() + "\" >");
+            ret.AppendLine(Indent + "<ExternalAction objectid=\"" + SecurityElement.Escape(_objectId) + "\" actionid=\"" + SecurityElement.Escape(_actionID) + "\" rule=\"" + SecurityElement.Escape(_rule) + "\" title=\"" + SecurityElement.Escape(_title) + "\" progress=\"" + this.Progress.ToString() + "\" log=\"" + this.Log.ToString() + "\" >");
             ret.AppendLine(Indent + "    <Values>");
 			foreach (WorkflowExternalValueSource wxvs in this.Values.Values)
 			{

@@ -150,16 +150,15 @@ namespace Garlezo.Core.Workflow
 		#endregion
 		#region private string LoadWorkflow(XmlDocument workflowDocument)
 		/// <summary>
-		/// The ContainsKey check uses the ID as given, but the Add uses it upper-cased. A second
-		/// definition whose ID differs only in case makes Add throw, which is logged, and the first
-		/// definition stays cached.
+		/// A second definition with the same ID, whatever its case, is not cached; the first one
+		/// stays.
 		/// </summary>
 		private string LoadWorkflow(XmlDocument workflowDocument)
 		{
 			Workflow w = new Workflow(workflowDocument.SelectSingleNode("/KxWorkflow"), this, null);
 			try
 			{
-				if (!_workflowSchema.ContainsKey(w.ItemID))
+				if (!_workflowSchema.ContainsKey(w.ItemID.ToUpper()))
                 {
                     _workflowSchema.Add(w.ItemID.ToUpper(), workflowDocument.InnerXml);
 				}
@@ -220,7 +219,7 @@ namespace Garlezo.Core.Workflow
         #region private void LoadWorkflowFromDb()
         /// <summary>
         /// Each datarow's data element is translated and then keyed by its workflow ID. A row that
-        /// fails to parse gives an empty ID and is stored under "". Add throws on a duplicate ID.
+        /// fails to parse is skipped, and of two rows with the same ID the first is kept.
         /// </summary>
         private void LoadWorkflowFromDb()
         {
@@ -238,7 +237,7 @@ namespace Garlezo.Core.Workflow
                     xmlResource = KxResource.Translate(xmlResource);
 
                     key = GetWorkflowId(xmlResource);
-                    if (key != null)
+                    if (!string.IsNullOrEmpty(key) && !_workflowSchema.ContainsKey(key.ToUpper()))
                     {
                         _workflowSchema.Add(key.ToUpper(), xmlResource);
                     }
@@ -249,7 +248,7 @@ namespace Garlezo.Core.Workflow
 
         #region public object ExecuteRule(string rulename, Workflow parentworkflow)
         /// <summary>
-        /// Excute a single rule
+        /// Excute a single rule; null when the rule name is empty or unknown.
         /// </summary>
         public object ExecuteRule(string rulename, Workflow parentworkflow)
         {
@@ -258,8 +257,11 @@ namespace Garlezo.Core.Workflow
             if (rulename != string.Empty)
             {
                 Workflow wrkFlow = GetWorkflow(rulename, parentworkflow);
-                wrkFlow.Execute();
-                ret = wrkFlow.ReturnValue;
+                if (wrkFlow != null)
+                {
+                    wrkFlow.Execute();
+                    ret = wrkFlow.ReturnValue;
+                }
             }
             return ret;
         } //ExecuteRule
@@ -487,8 +489,8 @@ namespace Garlezo.Core.Workflow
     }
     #region public bool ChangeWorkflowGuid(Guid old, Guid newguid)
     /// <summary>
-    /// Re-registers an instance under newguid and nulls the old key. Add throws if newguid already
-    /// exists, which returns false. The instance's own Identifier is not changed here.
+    /// Re-registers an instance under newguid, gives it that Identifier, and nulls the old key. Add
+    /// throws if newguid already exists, which returns false.
     /// </summary>
     public bool ChangeWorkflowGuid(Guid old, Guid newguid)
     {
@@ -502,6 +504,7 @@ namespace Garlezo.Core.Workflow
           {
             _workflows.Add(newguid, wrkFlow);
             _workflows[old] = null;
+            wrkFlow.Identifier = newguid;
           }
         }
       }

@@ -337,7 +337,12 @@ namespace Garlezo.Core.Workflow
 		#region public override string ToXml()
 		public override string ToXml()
 		{
-			return Indent + "<WorkflowObject " + _IDATTRIBUTENAME + "=\"" + this.ItemID + "\" assembly=\"" + _assembly + "\" class=\"" + _className + "\" />";
+			string ret = Indent + "<WorkflowObject " + _IDATTRIBUTENAME + "=\"" + this.ItemID + "\" assembly=\"" + _assembly + "\" class=\"" + _className + "\">";
+			foreach (WorkflowValueSource p in _parameters)
+			{
+				ret += p.AsXml;
+			}
+			return ret + "</WorkflowObject>";
 		}
 		#endregion
 		#region public override string ToString()
