@@ -184,9 +184,10 @@ namespace Garlezo.Core.Security {
       
       DirectoryEntry server = GetDefaultServer();
       if (server != null) {
+        DirectoryEntry user = null;
         try {
           
-          DirectoryEntry user = FindEntry(username);
+          user = FindEntry(username);
           if (user == null) {
             LastError = "User Name not found";
           } else {
@@ -215,8 +216,10 @@ namespace Garlezo.Core.Security {
           }
         } catch (Exception ex) {
           Log.AppendLine(string.Format("Error Occurred: \"{0}\"", ex.Message));
+          LastError = ex.Message;
         } finally {
           server.Close();
+          if (user != null) user.Dispose();
         }
       }
       return retVal;
@@ -295,9 +298,10 @@ namespace Garlezo.Core.Security {
       DirectoryEntry server = GetDefaultServer();
 
       if (server != null) {
+        DirectoryEntry check = null;
         try {
 
-          DirectoryEntry check = new DirectoryEntry(server.Path);
+          check = new DirectoryEntry(server.Path);
           check.AuthenticationType = server.AuthenticationType;
           check.Username = ExtendUserName(userName);
           check.Password = password;
@@ -310,6 +314,7 @@ namespace Garlezo.Core.Security {
           LastError = string.Format("Login failed: {0}", ex.Message);
         } finally { 
           server.Close();
+          if (check != null) check.Dispose();
         }
       }
       return retVal;
@@ -408,6 +413,7 @@ namespace Garlezo.Core.Security {
         conn.Bind(nc);
       } catch (System.Exception ex) {
         LastError = ex.Message;
+        if (conn != null) conn.Dispose();
         conn = null;
       }
       return conn;
@@ -450,6 +456,7 @@ namespace Garlezo.Core.Security {
         retVal = false;
       } else {
         Log.AppendLine(string.Format("User {0} Authenticated", userName));
+        server.Dispose();
       }
 
       return retVal;
@@ -570,6 +577,7 @@ namespace Garlezo.Core.Security {
           try {
             DirectoryEntry user = FindEntry(Username);
             retVal = (user != null);
+            if (user != null) user.Dispose();
           } catch (Exception ex) {
             Log.AppendLine(string.Format("Error Occurred: \"{0}\"", ex.Message));
           } finally {

@@ -19,9 +19,7 @@ namespace Garlezo.Core.Workflow
 		{
 			get
 			{
-				// Creates an empty value source on first read, so callers never see null. Execute,
-				// ValidateVerbose and AddWorkflowItems use the field directly and throw when no
-				// ValueSource child was read.
+				// Creates an empty value source on first read, so callers never see null.
 				if(_returnValue == null)
 				{
 					_returnValue = new WorkflowValueSource(null,null);
@@ -54,7 +52,7 @@ namespace Garlezo.Core.Workflow
 		#region public override bool Execute()
 		public override bool Execute()
 		{
-			_parentWorkflow.ReturnValue = _returnValue.GetValue();
+			_parentWorkflow.ReturnValue = ReturnValue.GetValue();
 
             return true;
 		}
@@ -65,7 +63,7 @@ namespace Garlezo.Core.Workflow
 			System.Text.StringBuilder ret = new System.Text.StringBuilder();
 
 			ret.AppendLine(Indent + "<ReturnValue >");
-			ret.AppendLine(Indent + Indent + _returnValue.AsXml);
+			ret.AppendLine(Indent + Indent + ReturnValue.AsXml);
 			ret.AppendLine(Indent + "</ReturnValue>");
 			return ret.ToString();
 		}
@@ -73,14 +71,14 @@ namespace Garlezo.Core.Workflow
 		#region public override string ValidateVerbose()
 		public override string ValidateVerbose()
 		{
-			return this._returnValue.ValidateVerbose();
+			return this.ReturnValue.ValidateVerbose();
 		}
 		#endregion
         #region public override void AddWorkflowItems(ref List<WorkflowItem> list)
         public override void AddWorkflowItems(ref List<WorkflowItem> list)
         {
             base.AddWorkflowItems(ref list);
-            _returnValue.AddWorkflowItems(ref list);
+            ReturnValue.AddWorkflowItems(ref list);
         }
         #endregion
 	}
